@@ -83,7 +83,7 @@ public sealed class Sistema(AppEscritorio app, BaseDatos db, string tablaFirma, 
         if (!await ventana().GuardarPdf(d.FileName, papel.W, alto))
             throw new ErrorUsuario("No se pudo guardar el PDF.");
         // Se abre enseguida, como ante cualquier documento.
-        Process.Start(new ProcessStartInfo(d.FileName) { UseShellExecute = true });
+        Process.Start(AlSistema(d.FileName));
         return d.FileName;
     }
 
@@ -147,16 +147,20 @@ public sealed class Sistema(AppEscritorio app, BaseDatos db, string tablaFirma, 
         Directory.CreateDirectory(carpeta);
         var ruta = Path.Combine(carpeta, Limpiar(Args.Str(a, "nombre", 200, requerido: true, etiqueta: "el nombre")));
         File.WriteAllBytes(ruta, Convert.FromBase64String(Args.Str(a, "datos", int.MaxValue, requerido: true, etiqueta: "el archivo")));
-        Process.Start(new ProcessStartInfo(ruta) { UseShellExecute = true });
+        Process.Start(AlSistema(ruta));
         return true;
     }
 
     [Metodo("sistema.carpetaDatos", Rol = "admin")]
     public object CarpetaDatos()
     {
-        Process.Start(new ProcessStartInfo(app.CarpetaDatos) { UseShellExecute = true });
+        Process.Start(AlSistema(app.CarpetaDatos));
         return true;
     }
+
+    // Mono (Linux) no entrega archivos ni carpetas a xdg-open con UseShellExecute: se le llama directo.
+    static ProcessStartInfo AlSistema(string ruta) => Environment.OSVersion.Platform == PlatformID.Unix
+        ? new ProcessStartInfo("xdg-open", $"\"{ruta}\"") : new ProcessStartInfo(ruta) { UseShellExecute = true };
 
     static string Limpiar(string nombre)
     {
