@@ -3,9 +3,7 @@ namespace Dravonix.Escritorio;
 using System.Diagnostics;
 using System.Drawing.Printing;
 using System.Text.Json;
-using Microsoft.Data.Sqlite;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 
 /// <summary>Archivos, papeles, impresión: lo que necesita acceso al sistema operativo.</summary>
 public sealed class Sistema(AppEscritorio app, BaseDatos db, string tablaFirma, Func<Ventana> ventana)

@@ -1,7 +1,7 @@
+using System.Diagnostics;
 using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using Dravonix.Escritorio;
 
 namespace Dravonix.Escritorio;
 
@@ -102,7 +102,7 @@ public sealed class Ventana : Form
     {
         // Solo dejar salir enlaces http(s)/mailto/tel; cualquier otro esquema se ignora.
         if (uri.StartsWith("https://") || uri.StartsWith("http://") || uri.StartsWith("mailto:") || uri.StartsWith("tel:"))
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(uri) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true });
     }
 
     /// <summary>Imprime la página; con dialogo=true muestra el diálogo de impresión del navegador.</summary>
