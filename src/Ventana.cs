@@ -106,7 +106,7 @@ public sealed class Ventana : Form
     }
 
     /// <summary>Imprime la página; con dialogo=true muestra el diálogo de impresión del navegador.</summary>
-    public async Task<bool> Imprimir(string impresora, double anchoPulgadas, double altoPulgadas, bool dialogo, int copias = 1)
+    public async Task<bool> Imprimir(string? impresora, double anchoPulgadas, double altoPulgadas, bool dialogo, int copias = 1)
     {
         var nucleo = _web.CoreWebView2;
         // In dialog mode the call returns true right away, because the user has not yet printed
