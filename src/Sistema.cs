@@ -22,7 +22,6 @@ public sealed class Sistema(AppEscritorio app, BaseDatos db, string tablaFirma, 
     [Metodo("sistema.info", Rol = "")]
     public object Info()
     {
-        var impresora = new PrinterSettings();
         return new
         {
             app.Nombre,
@@ -30,7 +29,7 @@ public sealed class Sistema(AppEscritorio app, BaseDatos db, string tablaFirma, 
             Datos = db.Ruta,
             Impresoras = PrinterSettings.InstalledPrinters.Cast<string>().ToArray(),
             // La impresora predeterminada de Windows.
-            ImpresoraPredeterminada = impresora.PrinterName,
+            ImpresoraPredeterminada = new PrinterSettings().PrinterName,
             // El motor que pinta el sistema.
             Navegador = CoreWebView2Environment.GetAvailableBrowserVersionString(),
         };
