@@ -4,8 +4,8 @@ namespace Dravonix.Escritorio;
 public static class EsquemaComun
 {
     /// <summary>
-    /// Timestamps are stored as local-time text, and the default empty detalle lets log entries be
-    /// written without any detail.
+    /// Las fechas se guardan como texto en hora local, y el detalle vacío por omisión deja escribir en
+    /// la bitácora sin detalle.
     /// </summary>
     public const string Sql = """
         CREATE TABLE usuarios (

@@ -68,14 +68,14 @@ public sealed class Ventana : Form
         nucleo.NewWindowRequested += (_, e) => { e.Handled = true; AbrirExterno(e.Uri); };
         nucleo.NavigationStarting += (_, e) =>
         {
-            // Any navigation outside the virtual host is cancelled and handed to the system
-            // browser, so the window only ever shows pages from the local wwwroot folder.
+            // Toda navegación fuera del host virtual se cancela y pasa al navegador del sistema:
+            // la ventana solo muestra páginas de la carpeta wwwroot local.
             if (!e.Uri.StartsWith("https://app.dravonix/")) { e.Cancel = true; AbrirExterno(e.Uri); }
         };
         nucleo.WebMessageReceived += async (_, e) =>
         {
-            // The page gets exactly one reply per message; the reply is skipped if the window was
-            // disposed while the handler was still awaiting.
+            // La página recibe una sola respuesta por mensaje; no se manda si la ventana se cerró
+            // mientras se esperaba.
             var respuesta = await _puente.Atender(e.WebMessageAsJson, EnUi);
             if (!IsDisposed) nucleo.PostWebMessageAsJson(respuesta);
         };
@@ -87,9 +87,9 @@ public sealed class Ventana : Form
     private Task<object?> EnUi(Func<Task<object?>> f)
     {
         var tcs = new TaskCompletionSource<object?>();
-        // BeginInvoke posts the work to the UI thread, and the task completes only when f
-        // finishes, so callers on any thread can await UI work; an exception in f faults the task
-        // instead of reaching the message loop.
+        // BeginInvoke manda el trabajo al hilo de la interfaz y la tarea termina cuando f termina:
+        // desde cualquier hilo se puede esperar; una excepción de f falla la tarea en vez de
+        // llegar al ciclo de mensajes.
         BeginInvoke(new Action(async () =>
         {
             try { tcs.SetResult(await f()); }
@@ -109,8 +109,7 @@ public sealed class Ventana : Form
     public async Task<bool> Imprimir(string? impresora, double anchoPulgadas, double altoPulgadas, bool dialogo, int copias = 1)
     {
         var nucleo = _web.CoreWebView2;
-        // In dialog mode the call returns true right away, because the user has not yet printed
-        // anything.
+        // Con diálogo devuelve true enseguida: el usuario aún no ha impreso nada.
         if (dialogo) { nucleo.ShowPrintUI(CoreWebView2PrintDialogKind.Browser); return true; }
 
         var ajustes = nucleo.Environment.CreatePrintSettings();
@@ -119,9 +118,9 @@ public sealed class Ventana : Form
         ajustes.MarginTop = ajustes.MarginBottom = ajustes.MarginLeft = ajustes.MarginRight = 0;
         ajustes.PageWidth = anchoPulgadas;
         ajustes.PageHeight = altoPulgadas;
-        // The copy count is forced into 1 to 10, so 0 prints one copy and 50 prints ten.
+        // Entre 1 y 10 copias.
         ajustes.Copies = Math.Clamp(copias, 1, 10);
-        // With a blank printer name the setting is left alone and the default printer is used.
+        // Sin nombre de impresora se usa la predeterminada.
         if (!string.IsNullOrWhiteSpace(impresora)) ajustes.PrinterName = impresora;
         var resultado = await nucleo.PrintAsync(ajustes);
         return resultado switch
@@ -151,13 +150,13 @@ public sealed class Ventana : Form
     {
         try
         {
-            // On first run, with no saved file, the window starts maximized.
+            // La primera vez, sin archivo guardado, la ventana abre maximizada.
             if (!File.Exists(_estadoVentana)) { WindowState = FormWindowState.Maximized; return; }
             var e = JsonSerializer.Deserialize<Estado>(File.ReadAllText(_estadoVentana));
             if (e is null) return;
             var r = new Rectangle(e.X, e.Y, e.W, e.H);
-            // Saved bounds are reused only if they overlap some monitor's working area, so a
-            // window saved on a monitor that is now unplugged does not open off screen.
+            // Los límites guardados valen solo si tocan el área de trabajo de algún monitor: una
+            // ventana guardada en un monitor ya desconectado no abre fuera de la pantalla.
             if (Screen.AllScreens.Any(s => s.WorkingArea.IntersectsWith(r)))
             {
                 StartPosition = FormStartPosition.Manual;
@@ -170,12 +169,12 @@ public sealed class Ventana : Form
 
     private void GuardarPosicion()
     {
-        // Read and write errors are ignored, because failing to remember the position should never
-        // block opening or closing the window.
+        // Los errores de lectura y escritura se ignoran: no recordar la posición nunca debe
+        // impedir abrir o cerrar la ventana.
         try
         {
-            // While maximized or minimized, RestoreBounds holds the normal size, so that is what
-            // gets saved for the next start.
+            // Maximizada o minimizada, RestoreBounds tiene el tamaño normal: ese se guarda para
+            // la próxima vez.
             var r = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
             File.WriteAllText(_estadoVentana, JsonSerializer.Serialize(new Estado(r.X, r.Y, r.Width, r.Height, WindowState == FormWindowState.Maximized)));
         }
